@@ -1,0 +1,9 @@
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+/// <summary>
+/// Has no members in this file.
+/// </summary>
+public sealed class BattleDebugTools : MonoBehaviour
+{
+}
