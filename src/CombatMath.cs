@@ -1,4 +1,4 @@
-using SpellCaster;
+using static SpellCaster;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using SpellCaster;
+using static SpellCaster;
 
 /// <summary>
 /// Immutable apart from Combination, which keeps the caller's array, so later edits to that array

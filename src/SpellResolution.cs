@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using SpellCaster;
+using static SpellCaster;
 
 /// <summary>
 /// Immutable outcome that keeps its own copy of the combination, so later changes to the caller's

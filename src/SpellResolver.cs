@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using SpellCaster;
+using static SpellCaster;
 
 public static class SpellResolver
 {

@@ -1,0 +1,44 @@
+// Stand-in for the Unity engine, written for this project: events with listeners added in code.
+// Listeners made in the editor's inspector ("persistent" ones) do not exist here.
+using System.Collections.Generic;
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+
+    public delegate void UnityAction<T0>(T0 arg0);
+
+    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
+
+    public class UnityEvent
+    {
+        private readonly List<UnityAction> calls = new List<UnityAction>();
+
+        public void AddListener(UnityAction call) => calls.Add(call);
+
+        public void RemoveListener(UnityAction call) => calls.Remove(call);
+
+        public void Invoke()
+        {
+            foreach (UnityAction call in calls.ToArray())
+                call();
+        }
+
+        public int GetPersistentEventCount() => 0;
+    }
+
+    public class UnityEvent<T0>
+    {
+        private readonly List<UnityAction<T0>> calls = new List<UnityAction<T0>>();
+
+        public void AddListener(UnityAction<T0> call) => calls.Add(call);
+
+        public void RemoveListener(UnityAction<T0> call) => calls.Remove(call);
+
+        public void Invoke(T0 arg0)
+        {
+            foreach (UnityAction<T0> call in calls.ToArray())
+                call(arg0);
+        }
+    }
+}
