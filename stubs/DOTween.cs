@@ -1,7 +1,7 @@
 // Stand-in for DOTween, written for this project: tweens over a value, a position or a rotation,
 // sequences of them, and delayed calls. Each advances once a frame after the coroutines, on scaled
 // time unless SetUpdate(true) asks for unscaled time, follows its ease curve, and completes exactly
-// once; a tween linked to an object dies with it.
+// once; a tween linked to an object dies with it. A tween given no ease runs linearly.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -32,12 +32,9 @@ namespace Tests
         [Fact]
         public void FlameOnThreeBeatsCastsOneFlameX3SpellThatLowersTheCastleOnImpact()
         {
-            EnterBattle(1);
+            List<IReadOnlyList<Element>> casts = EnterBattleOneWithoutManaRegeneration();
             Player player = Find<Player>();
             Castle castle = Find<Castle>();
-            Engine.SetField(player, "manaRegenerationPerSecond", 0f);
-            var casts = new List<IReadOnlyList<Element>>();
-            Find<SpellCaster>().CombinationCast += casts.Add;
 
             Do("beat", "key q", "beat", "key q", "beat", "key q");
             Assert.Equal(player.MaxMana - 30, player.Mana);
@@ -56,12 +53,9 @@ namespace Tests
         [Fact]
         public void APressOutsideTheHitZoneIsRefusedAndFlameWithIceIsBlocked()
         {
-            EnterBattle(1);
+            List<IReadOnlyList<Element>> casts = EnterBattleOneWithoutManaRegeneration();
             Player player = Find<Player>();
             Castle castle = Find<Castle>();
-            Engine.SetField(player, "manaRegenerationPerSecond", 0f);
-            var casts = new List<IReadOnlyList<Element>>();
-            Find<SpellCaster>().CombinationCast += casts.Add;
 
             Do("beat", "wait 0.3", "key q");
             Assert.Equal(player.MaxMana, player.Mana);
@@ -71,6 +65,18 @@ namespace Tests
             Assert.Equal(player.MaxMana - 20, player.Mana);
             Assert.Empty(casts);
             Assert.Equal(castle.MaxWallsHp, castle.WallsHp);
+        }
+
+        /// <summary>
+        /// Mana counts only what presses spend; the combinations cast are listed as they go.
+        /// </summary>
+        private List<IReadOnlyList<Element>> EnterBattleOneWithoutManaRegeneration()
+        {
+            EnterBattle(1);
+            Engine.SetField(Find<Player>(), "manaRegenerationPerSecond", 0f);
+            var casts = new List<IReadOnlyList<Element>>();
+            Find<SpellCaster>().CombinationCast += casts.Add;
+            return casts;
         }
 
         [Fact]

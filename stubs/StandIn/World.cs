@@ -20,7 +20,7 @@ namespace StandIn
         /// Frames add up clock values in steps that binary fractions cannot hold exactly, so a wait
         /// of one second after sixty frames of 1/60 s counts as over.
         /// </summary>
-        internal const double ClockTolerance = 1e-6;
+        private const double ClockTolerance = 1e-6;
 
         private const BindingFlags Members = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 
@@ -356,6 +356,15 @@ namespace StandIn
             coroutines.Add(coroutine);
             coroutine.Advance();
             return coroutine;
+        }
+
+        /// <summary>
+        /// A test that holds once the clock has run on for the given seconds from now.
+        /// </summary>
+        internal static Func<bool> After(Func<double> clock, float seconds)
+        {
+            double until = clock() + seconds - ClockTolerance;
+            return () => clock() >= until;
         }
 
         private static void StopCoroutines(Func<Coroutine, bool> which)

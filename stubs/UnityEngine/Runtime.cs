@@ -86,11 +86,7 @@ namespace UnityEngine
 
         public WaitForSeconds(float seconds) => this.seconds = seconds;
 
-        internal override Func<bool> Begin()
-        {
-            double until = Time.scaledClock + seconds - World.ClockTolerance;
-            return () => Time.scaledClock >= until;
-        }
+        internal override Func<bool> Begin() => World.After(() => Time.scaledClock, seconds);
     }
 
     public sealed class WaitForSecondsRealtime : YieldInstruction
@@ -99,11 +95,7 @@ namespace UnityEngine
 
         public WaitForSecondsRealtime(float seconds) => this.seconds = seconds;
 
-        internal override Func<bool> Begin()
-        {
-            double until = Time.unscaledClock + seconds - World.ClockTolerance;
-            return () => Time.unscaledClock >= until;
-        }
+        internal override Func<bool> Begin() => World.After(() => Time.unscaledClock, seconds);
     }
 
     public sealed class Coroutine : YieldInstruction
