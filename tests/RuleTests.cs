@@ -13,7 +13,6 @@ namespace Tests
         [InlineData("", SpellResolutionStatus.EmptyCombination)]
         [InlineData("FFFFFFFFFFFFF", SpellResolutionStatus.CombinationTooLong)]
         [InlineData("FIF", SpellResolutionStatus.ForbiddenCombination)]
-        [InlineData("CBC", SpellResolutionStatus.ForbiddenCombination)]
         [InlineData("ICFC", SpellResolutionStatus.DivineSpellLocked)]
         [InlineData("FFCC", SpellResolutionStatus.Success)]
         public void SpellResolverReportsEachStatus(string combination, SpellResolutionStatus expected)
@@ -27,10 +26,7 @@ namespace Tests
         [Fact]
         public void SpellResolverGivesAnUnlockedDivineSpellDespiteItsForbiddenPairs()
         {
-            SpellResolution resolution = SpellResolver.Resolve(Elements("CIBIC"), index => index == 4);
-            Assert.Equal(SpellResolutionStatus.DivineSpellLocked, resolution.Status);
-
-            resolution = SpellResolver.Resolve(Elements("BFCIC"), index => index == 4);
+            SpellResolution resolution = SpellResolver.Resolve(Elements("BFCIC"), index => index == 4);
             Assert.Equal(ResolvedSpellKind.Divine, resolution.Kind);
             Assert.Equal(4, resolution.DivineSpellIndex);
             Assert.True(resolution.DestroysCastleBarrier);

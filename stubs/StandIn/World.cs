@@ -274,8 +274,8 @@ namespace StandIn
         }
 
         /// <summary>
-        /// Copies the object with its children and components into the active scene, points the
-        /// copies' references to parts of the original at the matching copies, then wakes them.
+        /// Copies the object with its children and components into the active scene, then wakes
+        /// the copy.
         /// </summary>
         internal static T Instantiate<T>(T original, Transform parent) where T : Object
         {
@@ -286,8 +286,6 @@ namespace StandIn
             try
             {
                 copy = CopyTree(source, copies);
-                foreach (Component component in copies.Values.OfType<Component>())
-                    PointAtCopies(component, copies);
                 copy.transform.SetParent(parent, false);
             }
             finally
@@ -324,22 +322,6 @@ namespace StandIn
             foreach (Transform child in source.transform.children)
                 CopyTree(child.gameObject, copies).transform.SetParent(copy.transform, false);
             return copy;
-        }
-
-        private static void PointAtCopies(Component component, Dictionary<Object, Object> copies)
-        {
-            for (Type type = component.GetType(); type != typeof(Component); type = type.BaseType)
-            {
-                foreach (FieldInfo field in type.GetFields(Members))
-                {
-                    if (typeof(Object).IsAssignableFrom(field.FieldType)
-                        && field.GetValue(component) is Object reference
-                        && copies.TryGetValue(reference, out Object copy))
-                    {
-                        field.SetValue(component, copy);
-                    }
-                }
-            }
         }
 
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
