@@ -209,7 +209,11 @@ public sealed class SceneFlowController : MonoBehaviour
         if (!victory)
             return;
 
+        // The battle ends here rather than when the next scene loads: until then Update would take
+        // the fallen castle for a new victory, and a pause would carry over.
         victory = false;
+        battleRunning = false;
+        Resume();
         if (CurrentBattleNumber >= CastleProgressionMath.BattleCount)
         {
             SceneManager.LoadScene(FinalCutsceneScene);

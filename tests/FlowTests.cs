@@ -82,7 +82,7 @@ namespace Tests
         }
 
         [Fact]
-        public void WinningGrantsExperienceAndCollectingOpensTheUpgradeMenuForTheNextBattle()
+        public void WinningGrantsExperienceOnceAndCollectingOpensTheUpgradeMenuUnpausedForTheNextBattle()
         {
             EnterBattle(1);
             Castle castle = Find<Castle>();
@@ -93,9 +93,13 @@ namespace Tests
 
             castle.ApplyDamage(new SpellPayload(1e9f, 1e9f, 1e9f));
             Engine.Step();
-            Assert.Equal(castle.ExperienceReward, PlayerProgression.Experience);
-            Do("button reward_ui/btn_collect_reward");
+            int reward = castle.ExperienceReward;
+            Assert.Equal(reward, PlayerProgression.Experience);
+            // A pause opened after the win ends with the battle.
+            Do("button PauseButton", "button reward_ui/btn_collect_reward");
             Assert.Equal("UpgradeMenu", SceneName);
+            Assert.Equal(reward, PlayerProgression.Experience);
+            Assert.Contains("paused: no", Session.Show());
             Assert.Equal(2, SceneFlowController.Instance.CurrentBattleNumber);
         }
 
