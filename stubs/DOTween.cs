@@ -1,7 +1,9 @@
 // Stand-in for DOTween, written for this project: tweens over a value, a position or a rotation,
-// sequences of them, and delayed calls. Each advances once a frame after the coroutines, on scaled
-// time unless SetUpdate(true) asks for unscaled time, follows its ease curve, and completes exactly
-// once; a tween linked to an object dies with it. A tween given no ease runs linearly.
+// sequences of them, and delayed calls. Each advances once a frame in the Update phase, before the
+// coroutines, on scaled time unless SetUpdate(true) asks for unscaled time (a delayed call ignores
+// the time scale unless told otherwise), follows its ease curve, and completes exactly once; a
+// tween linked to an object dies with it. A tween given no ease runs on OutQuad, a sequence
+// linearly.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,6 +22,7 @@ namespace DG.Tweening
     {
         Linear,
         InQuad,
+        OutQuad,
         InOutSine,
         OutBack,
         InBack,
@@ -87,6 +90,8 @@ namespace DG.Tweening
             {
                 case Ease.InQuad:
                     return t * t;
+                case Ease.OutQuad:
+                    return t * (2f - t);
                 case Ease.InOutSine:
                     return (1f - (float)Math.Cos(Math.PI * t)) / 2f;
                 case Ease.OutBack:
@@ -108,6 +113,7 @@ namespace DG.Tweening
         internal Tweener(float duration, Action begin, Action<float> render)
         {
             this.duration = duration;
+            ease = Ease.OutQuad;
             this.begin = begin;
             this.render = render;
         }
@@ -192,8 +198,8 @@ namespace DG.Tweening
 
     public static class DOVirtual
     {
-        public static Tween DelayedCall(float delay, TweenCallback callback) =>
-            DOTween.Track(new Tweener(delay, null, null) { delayedCall = callback });
+        public static Tween DelayedCall(float delay, TweenCallback callback, bool ignoreTimeScale = true) =>
+            DOTween.Track(new Tweener(delay, null, null) { delayedCall = callback, unscaled = ignoreTimeScale });
     }
 
     public static class TweenSettingsExtensions

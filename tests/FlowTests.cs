@@ -42,6 +42,8 @@ namespace Tests
             Do("click");
             Assert.NotEqual(caption, GameObject.Find("story_txt").GetComponent<TMPro.TMP_Text>().text);
             Do("click", "click", "click", "click");
+            // The last click is seen in this frame's Update, and the battle loads in the next.
+            Engine.Step();
             Assert.Equal("Battle", SceneName);
             Assert.Equal(1, SceneFlowController.Instance.CurrentBattleNumber);
         }
@@ -61,6 +63,8 @@ namespace Tests
             Assert.Same(Library.BattleTwo, Music.clip);
 
             Find<Player>().TakeDamage(10000);
+            // The death is seen in this frame's Update, and its scene loads in the next.
+            Engine.Step();
             Engine.Step();
             Assert.Same(Library.GameOver, Music.clip);
             Assert.False(Music.loop);
@@ -72,6 +76,8 @@ namespace Tests
             EnterBattle(1);
 
             Find<Player>().TakeDamage(10000);
+            // The death is seen in this frame's Update, and its scene loads in the next.
+            Engine.Step();
             Engine.Step();
             Assert.Equal("Death", SceneName);
 

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine, written for this project: the one static world that the engine
 // would run. It keeps the loaded objects, wakes and drives their components in the engine's order,
-// runs coroutines, loads scenes whole and destroys objects at the end of the frame.
+// runs coroutines, loads scenes whole at the start of the frame after they are asked for, and
+// destroys objects at the end of the frame.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -356,8 +357,8 @@ namespace StandIn
         }
 
         /// <summary>
-        /// One frame: time, input, Start for newcomers, Update, coroutines, tweens, LateUpdate,
-        /// then the destroyed objects go and a requested scene loads.
+        /// One frame: time, input, the scene requested since the last frame loads, Start for
+        /// newcomers, Update, tweens, coroutines, LateUpdate, then the destroyed objects go.
         /// </summary>
         internal static void Step(float seconds)
         {
@@ -365,6 +366,13 @@ namespace StandIn
             Time.Advance(seconds);
             Keyboard.current.BeginFrame();
             Mouse.current.leftButton.BeginFrame();
+
+            if (PendingScene != null)
+            {
+                string sceneName = PendingScene;
+                PendingScene = null;
+                LoadNow(sceneName);
+            }
 
             foreach (MonoBehaviour behaviour in Running())
             {
@@ -381,14 +389,16 @@ namespace StandIn
                     Send(behaviour, "Update");
             }
 
+            // Tweens run in the Update phase, so a coroutine waiting on one resumes in the frame
+            // it completes.
+            DOTween.Advance();
+
             foreach (Coroutine coroutine in coroutines.ToArray())
             {
                 if (!coroutine.Done && coroutine.Ready)
                     coroutine.Advance();
             }
             coroutines.RemoveAll(coroutine => coroutine.Done);
-
-            DOTween.Advance();
 
             foreach (MonoBehaviour behaviour in Running())
             {
@@ -402,13 +412,6 @@ namespace StandIn
                 doomed.Clear();
                 foreach (Object obj in batch)
                     DestroyNow(obj);
-            }
-
-            if (PendingScene != null)
-            {
-                string sceneName = PendingScene;
-                PendingScene = null;
-                LoadNow(sceneName);
             }
         }
 

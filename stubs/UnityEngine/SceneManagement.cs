@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine, written for this project: scenes. A scene is what the builder that
-// the start registered under its name makes; StandIn/World.cs loads it at the end of the frame.
+// the start registered under its name makes; StandIn/World.cs loads it at the start of the next
+// frame.
 using StandIn;
 using UnityEngine.Events;
 
@@ -42,7 +43,7 @@ namespace UnityEngine.SceneManagement
         public static Scene GetActiveScene() => World.Active;
 
         /// <summary>
-        /// The scene loads at the end of the current frame.
+        /// The scene loads at the start of the next frame, before its Start and Update.
         /// </summary>
         public static void LoadScene(string sceneName) => World.PendingScene = sceneName;
 
