@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using StandIn;
 using TMPro;
 using UnityEngine;
@@ -15,6 +16,11 @@ namespace Host
     /// </summary>
     public static class Scenes
     {
+        /// <summary>
+        /// The seven bars' placeholder sprites begin so; `show` tells their fill.
+        /// </summary>
+        public const string BarSpritePrefix = "bar_";
+
         public static void Register()
         {
             Engine.RegisterScene("MainMenu", BuildMainMenu);
@@ -47,7 +53,11 @@ namespace Host
         private static void BuildUpgradeMenu()
         {
             Transform canvas = Canvas();
-            Ui("upgrade_menu", canvas).AddComponent<UpgradeMenuController>();
+            var menu = Ui("upgrade_menu", canvas).AddComponent<UpgradeMenuController>();
+            Engine.SetField(menu, "level1Sprite", Engine.Placeholder<Sprite>("hp_badge_1"));
+            Engine.SetField(menu, "level2To5Sprite", Engine.Placeholder<Sprite>("hp_badge_2_5"));
+            Engine.SetField(menu, "level6To9Sprite", Engine.Placeholder<Sprite>("hp_badge_6_9"));
+            Engine.SetField(menu, "level10Sprite", Engine.Placeholder<Sprite>("hp_badge_10"));
             // The controller adds the buttons to these images itself.
             foreach (string name in new[] { "hp_upgrade_btn", "up_flame", "up_ice", "up_defense", "up_chaos", "hp_upgrade" })
                 Image(name, canvas);
@@ -82,25 +92,30 @@ namespace Host
 
             var player = new GameObject("player").AddComponent<Player>();
             new GameObject("player_sprite", typeof(Animator)).transform.SetParent(player.transform, false);
-            new GameObject("defense_base_spr").transform.SetParent(player.transform, false);
-            new GameObject("defense_ice_spr").transform.SetParent(player.transform, false);
-            Engine.SetField(player, "hpBar", Image("hp_bar", canvas));
-            Image("mp_bar", canvas);
-            Image("bar_barrier_base", Ui("bar_bg_defense", canvas).transform);
-            Image("bar_ice", Ui("bar_bg_defense_ice", canvas).transform);
+            SpriteObject("defense_base_spr", player.transform, "barrier_base");
+            SpriteObject("defense_ice_spr", player.transform, "barrier_ice");
+            Engine.SetField(player, "hpBar", Image("hp_bar", canvas, BarSpritePrefix + "hp"));
+            Image("mp_bar", canvas, BarSpritePrefix + "mana");
+            Image("bar_barrier_base", Ui("bar_bg_defense", canvas).transform, BarSpritePrefix + "barrier");
+            Image("bar_ice", Ui("bar_bg_defense_ice", canvas).transform, BarSpritePrefix + "ice_barrier");
 
             var castle = new GameObject("castle", typeof(SpriteRenderer)).AddComponent<Castle>();
             castle.GetComponent<SpriteRenderer>().sprite = Engine.Placeholder<Sprite>("castle");
             Engine.SetField(castle, "castleRenderer", castle.GetComponent<SpriteRenderer>());
-            Engine.SetField(castle, "wallsBar", Image("castle_walls_bar", canvas));
-            Engine.SetField(castle, "barrierBar", Image("castle_barrier_bar", canvas));
-            Engine.SetField(castle, "demonsBar", Image("castle_demons_bar", canvas));
+            CastleSprites(castle, "cursedBuildingSprites", "cursed_building");
+            CastleSprites(castle, "magicTowerSprites", "magic_tower");
+            CastleSprites(castle, "castleSprites", "castle");
+            Engine.SetField(castle, "wallsBar", Image("castle_walls_bar", canvas, BarSpritePrefix + "castle_walls"));
+            Engine.SetField(castle, "barrierBar", Image("castle_barrier_bar", canvas, BarSpritePrefix + "castle_barrier"));
+            Engine.SetField(castle, "demonsBar", Image("castle_demons_bar", canvas, BarSpritePrefix + "castle_demons"));
 
             var metronome = Ui("metronome", canvas).AddComponent<PingPongMetronomeUI>();
             RectTransform track = Sized(Ui("track", metronome.transform), 400f);
             Engine.SetField(metronome, "track", track);
             Engine.SetField(metronome, "hitZone", Sized(Ui("hit_zone", track), 0f));
             Engine.SetField(metronome, "handle", Sized(Image("handle", track).gameObject, 20f));
+            Engine.SetField(metronome, "startHandleSprite", Engine.Placeholder<Sprite>("handle_start"));
+            Engine.SetField(metronome, "castAvailableHandleSprite", Engine.Placeholder<Sprite>("handle_cast_available"));
 
             // The spell log is the console player's only sign of a cast before it lands.
             Engine.SetField(new GameObject("spell_caster").AddComponent<SpellCaster>(), "logToConsole", true);
@@ -177,8 +192,8 @@ namespace Host
             {
                 RectTransform point = Sized(Ui($"point_{index + 1}", points), 30f);
                 point.anchoredPosition = new Vector2(index * 40f, 0f);
-                Image("on", point);
-                Image("off", point);
+                Image("on", point, "volume_point_on");
+                Image("off", point, "volume_point_off");
             }
         }
 
@@ -200,7 +215,35 @@ namespace Host
             return rect;
         }
 
-        private static Image Image(string name, Transform parent) => Ui(name, parent, typeof(Image)).GetComponent<Image>();
+        /// <summary>
+        /// An image with a blank placeholder sprite of that name, or with none.
+        /// </summary>
+        private static Image Image(string name, Transform parent, string sprite = null)
+        {
+            var image = Ui(name, parent, typeof(Image)).GetComponent<Image>();
+            if (sprite != null)
+                image.sprite = Engine.Placeholder<Sprite>(sprite);
+            return image;
+        }
+
+        private static void SpriteObject(string name, Transform parent, string sprite)
+        {
+            var go = new GameObject(name, typeof(SpriteRenderer));
+            go.GetComponent<SpriteRenderer>().sprite = Engine.Placeholder<Sprite>(sprite);
+            go.transform.SetParent(parent, false);
+        }
+
+        /// <summary>
+        /// One building type's intact, damaged and destroyed sprites, as the inspector fills
+        /// Castle's private SpriteSet.
+        /// </summary>
+        private static void CastleSprites(Castle castle, string fieldName, string building)
+        {
+            object sprites = Activator.CreateInstance(typeof(Castle).GetField(fieldName, BindingFlags.Instance | BindingFlags.NonPublic).FieldType);
+            foreach (string state in new[] { "intact", "damaged", "destroyed" })
+                Engine.SetField(sprites, state, Engine.Placeholder<Sprite>($"{building}_{state}"));
+            Engine.SetField(castle, fieldName, sprites);
+        }
 
         private static TMP_Text Text(string name, Transform parent) => Ui(name, parent, typeof(TextMeshProUGUI)).GetComponent<TMP_Text>();
 

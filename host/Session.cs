@@ -129,7 +129,8 @@ namespace Host
 
         /// <summary>
         /// The scene, the music, the listener volume, whether the game is paused, each active text
-        /// as far as it is shown, and each active button.
+        /// as far as it is shown, each active image and sprite renderer's sprite (with a bar's
+        /// fill), and each active button.
         /// </summary>
         public string Show()
         {
@@ -145,6 +146,17 @@ namespace Host
             {
                 if (text.gameObject.scene == scene)
                     screen.AppendLine($"  {PathOf(text.transform)}: {Engine.ShownText(text)}");
+            }
+
+            // One pass over both kinds keeps them in scene order.
+            foreach (Component shown in Object.FindObjectsByType<Component>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
+            {
+                Image image = shown as Image;
+                Sprite sprite = image != null ? (image.isActiveAndEnabled ? image.sprite : null) : (shown as SpriteRenderer)?.sprite;
+                if (sprite == null || shown.gameObject.scene != scene)
+                    continue;
+                string fill = sprite.name.StartsWith(Scenes.BarSpritePrefix) ? $", fill {image.fillAmount.ToString("0.00", CultureInfo.InvariantCulture)}" : string.Empty;
+                screen.AppendLine($"  {PathOf(shown.transform)}: {sprite.name}{fill}");
             }
 
             foreach (Button button in Object.FindObjectsByType<Button>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
