@@ -100,7 +100,6 @@ namespace Host
             Image("bar_ice", Ui("bar_bg_defense_ice", canvas).transform, BarSpritePrefix + "ice_barrier");
 
             var castle = new GameObject("castle", typeof(SpriteRenderer)).AddComponent<Castle>();
-            castle.GetComponent<SpriteRenderer>().sprite = Engine.Placeholder<Sprite>("castle");
             Engine.SetField(castle, "castleRenderer", castle.GetComponent<SpriteRenderer>());
             CastleSprites(castle, "cursedBuildingSprites", "cursed_building");
             CastleSprites(castle, "magicTowerSprites", "magic_tower");
