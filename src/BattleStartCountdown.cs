@@ -162,6 +162,12 @@ public sealed class BattleStartCountdown : MonoBehaviour
         }
 
         ResumeBattleSystems();
+        // Cleared here too, or a countdown cut short would leave the flow refusing every pause.
+        // The flow may already be gone when the game quits.
+        if (SceneFlowController.Instance != null)
+        {
+            SceneFlowController.Instance.SetBattleCountdownActive(false);
+        }
     }
 
     private static CanvasGroup GetOrAddCanvasGroup(GameObject target)

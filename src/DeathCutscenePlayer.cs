@@ -66,6 +66,9 @@ public sealed class DeathCutscenePlayer : MonoBehaviour
             return;
 
         completed = true;
+        // Stopped here too, so a playback completed from outside cannot run on and end a replay.
+        if (playback != null)
+            StopCoroutine(playback);
         playback = null;
         SceneFlowController.Instance.FinishDeath();
     }

@@ -240,8 +240,13 @@ public class PingPongMetronomeUI : MonoBehaviour
         else
         {
             // A tick already in the past, for example after a long frame or a negative offset,
-            // plays immediately instead of being dropped.
+            // plays immediately instead of being dropped. Older ticks that are also past are
+            // skipped, so a hitch of several beats gives one late tick, not a burst.
             audioSource.PlayOneShot(clip);
+            while (firstCenterTime + (nextTickSoundToSchedule + 1) * SecondsPerBeat + tickSoundOffsetSeconds <= now)
+            {
+                nextTickSoundToSchedule++;
+            }
         }
 
         // Advances even for a late tick, so the sequence never stalls on a missed time.
@@ -276,12 +281,14 @@ public class PingPongMetronomeUI : MonoBehaviour
             return;
         }
 
+        float minX = track.rect.xMin;
+        float maxX = track.rect.xMax;
         if (handle != null)
         {
             float handleWidth = handle.rect.width;
             // Offsetting by the pivot keeps the whole handle inside the track at both extremes.
-            float minX = track.rect.xMin + handleWidth * handle.pivot.x;
-            float maxX = track.rect.xMax - handleWidth * (1f - handle.pivot.x);
+            minX += handleWidth * handle.pivot.x;
+            maxX -= handleWidth * (1f - handle.pivot.x);
             float t = Mathf.InverseLerp(leftBoundary, rightBoundary, position);
             Vector2 handlePosition = handle.anchoredPosition;
             handlePosition.x = Mathf.Lerp(minX, maxX, t);
@@ -290,8 +297,10 @@ public class PingPongMetronomeUI : MonoBehaviour
 
         if (hitZone != null)
         {
-            float zoneLeftX = Mathf.Lerp(track.rect.xMin, track.rect.xMax, Mathf.InverseLerp(leftBoundary, rightBoundary, hitZoneLeft));
-            float zoneRightX = Mathf.Lerp(track.rect.xMin, track.rect.xMax, Mathf.InverseLerp(leftBoundary, rightBoundary, hitZoneRight));
+            // Mapped onto the handle's range, so the handle's pivot is inside the drawn zone exactly
+            // while IsInsideHitZone is true.
+            float zoneLeftX = Mathf.Lerp(minX, maxX, Mathf.InverseLerp(leftBoundary, rightBoundary, hitZoneLeft));
+            float zoneRightX = Mathf.Lerp(minX, maxX, Mathf.InverseLerp(leftBoundary, rightBoundary, hitZoneRight));
             Vector2 zoneSize = hitZone.sizeDelta;
             // Clamped so an inverted zone gets zero width, not a negative one.
             zoneSize.x = Mathf.Max(0f, zoneRightX - zoneLeftX);
@@ -344,10 +353,11 @@ public class PingPongMetronomeUI : MonoBehaviour
         leadInBeats = Mathf.Max(0f, leadInBeats);
         // Keeps the range at least 0.01 wide so the InverseLerp calls never divide by zero.
         rightBoundary = Mathf.Max(leftBoundary + 0.01f, rightBoundary);
-        // Both zone edges are clamped to straddle 0, so the centre crossing always lies inside the
-        // hit zone.
-        hitZoneLeft = Mathf.Clamp(hitZoneLeft, leftBoundary, 0f);
-        hitZoneRight = Mathf.Clamp(hitZoneRight, 0f, rightBoundary);
+        // Both zone edges are clamped to straddle the boundaries' midpoint, where the handle crosses
+        // on each beat, so the centre crossing always lies inside the hit zone.
+        float center = (leftBoundary + rightBoundary) * 0.5f;
+        hitZoneLeft = Mathf.Clamp(hitZoneLeft, leftBoundary, center);
+        hitZoneRight = Mathf.Clamp(hitZoneRight, center, rightBoundary);
         tickSoundOffsetSeconds = Mathf.Clamp(tickSoundOffsetSeconds, -1f, 1f);
         generatedTickFrequency = Mathf.Clamp(generatedTickFrequency, 100f, 4000f);
         generatedTickDuration = Mathf.Clamp(generatedTickDuration, 0.005f, 0.1f);
