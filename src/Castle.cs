@@ -28,9 +28,9 @@ public class Castle : MonoBehaviour
     [SerializeField, Min(1)] private int level = 1;
 
     [Header("Regeneration per metronome tick")]
-    [SerializeField, Min(0f)] private float barrierRegenerationRate = 0.2f;
-    [SerializeField, Min(0f)] private float wallsRegenerationRate = 0.05f;
-    [SerializeField, Min(0f)] private float barrierToWallsFactor = 0.1f;
+    [SerializeField, Min(0f)] private float barrierRegenerationRate = CombatMath.DefaultBarrierRegenerationRate;
+    [SerializeField, Min(0f)] private float wallsRegenerationRate = CombatMath.DefaultWallsRegenerationRate;
+    [SerializeField, Min(0f)] private float barrierToWallsFactor = CombatMath.DefaultBarrierToWallsFactor;
 
     /// <summary>
     /// Each override applies only when level is exactly 10 and the value is above zero; otherwise
@@ -324,7 +324,7 @@ public class Castle : MonoBehaviour
         // Flight time is three beats, matching the impact tick set three ticks after launch.
         // Without a metronome it falls back to the launcher's travel duration, or 0.
         float projectileDuration = metronome != null
-            ? metronome.SecondsPerBeat * 3f
+            ? metronome.SecondsPerBeat * CastleProgressionMath.ProjectileTravelTicks
             : projectileLauncher != null && projectileLauncher.Settings != null
                 ? projectileLauncher.Settings.Castle.TravelDuration
                 : 0f;
@@ -332,7 +332,7 @@ public class Castle : MonoBehaviour
         projectileLauncher?.TryLaunchCastleSpell(element, projectileDuration, null);
         // Damage is not dealt now; it is queued and applied on the first beat whose tick is at or
         // after launchTick + 3.
-        pendingAttacks.Add(new PendingAttack(launchTick + 3, damage, false));
+        pendingAttacks.Add(new PendingAttack(launchTick + CastleProgressionMath.ProjectileTravelTicks, damage, false));
     }
 
     public void SetLevel(int value, bool restore = true)
@@ -658,7 +658,7 @@ public class Castle : MonoBehaviour
         }
 
         // Random.Range with ints excludes the upper bound, so the cast takes 2 to 6 ticks.
-        attackCastTicks = UnityEngine.Random.Range(2, 7);
+        attackCastTicks = UnityEngine.Random.Range(CastleProgressionMath.MinimumCastTicks, CastleProgressionMath.MaximumCastTicks + 1);
         ticksUntilAttack = CastleProgressionMath.AttackIntervalTicks(level, attackCastTicks);
     }
 
