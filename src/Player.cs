@@ -27,11 +27,11 @@ public class Player : MonoBehaviour
 
     [Header("Base stats")]
     [SerializeField, Min(1f)] private int level = 1;
-    [SerializeField, Min(0f)] private int baseAttack = 10;
-    [SerializeField, Min(0f)] private float attackGrowthBase = 1.25f;
+    [SerializeField, Min(0f)] private int baseAttack = ProgressionMath.BaseAttack;
+    [SerializeField, Min(0f)] private float attackGrowthBase = ProgressionMath.AttackGrowthBase;
     [SerializeField, Min(1f)] private int hpUpgradeLevel = 1;
     [SerializeField, Min(0f)] private float manaRegenerationPerSecond = 5f;
-    [SerializeField, Min(0f)] private float hpRegenerationPerTick = 0.08f;
+    [SerializeField, Min(0f)] private float hpRegenerationPerTick = ProgressionMath.HpRegenerationRatePerTick;
     [SerializeField, Min(0.01f)] private float barAnimationSmoothTime = 0.35f;
 
     [Header("Spell levels")]
@@ -76,8 +76,8 @@ public class Player : MonoBehaviour
     private bool barsInitialized;
 
     public int Level => level;
-    public int MaxHp => ProgressionMath.MaxHpForUpgradeLevel(hpUpgradeLevel, 200, 0.15f);
-    public int MaxMana => ProgressionMath.MaxManaForLevel(level, 100, 0.3f);
+    public int MaxHp => ProgressionMath.MaxHpForUpgradeLevel(hpUpgradeLevel, ProgressionMath.BaseHp, ProgressionMath.HpExponent);
+    public int MaxMana => ProgressionMath.MaxManaForLevel(level, ProgressionMath.BaseMana, ProgressionMath.ManaExponent);
     public int Attack => ProgressionMath.AttackForLevel(level, baseAttack, attackGrowthBase);
     public int Hp => hp;
     public int Mana => mana;
@@ -282,11 +282,11 @@ public class Player : MonoBehaviour
         level = ProgressionMath.ClampPlayerLevel(playerLevel);
         // Only the levels are stored. HP and mana are left as they are until RestoreFully or
         // SetLevel.
-        hpUpgradeLevel = Mathf.Clamp(hpLevel, 1, 10);
-        fireLevel = Mathf.Clamp(flameLevel, 1, 5);
-        iceLevel = Mathf.Clamp(iceSpellLevel, 1, 5);
-        defenseLevel = Mathf.Clamp(defenseSpellLevel, 1, 5);
-        disintegrationLevel = Mathf.Clamp(chaosLevel, 1, 5);
+        hpUpgradeLevel = Mathf.Clamp(hpLevel, 1, PlayerProgression.MaxHpLevel);
+        fireLevel = Mathf.Clamp(flameLevel, 1, PlayerProgression.MaxElementLevel);
+        iceLevel = Mathf.Clamp(iceSpellLevel, 1, PlayerProgression.MaxElementLevel);
+        defenseLevel = Mathf.Clamp(defenseSpellLevel, 1, PlayerProgression.MaxElementLevel);
+        disintegrationLevel = Mathf.Clamp(chaosLevel, 1, PlayerProgression.MaxElementLevel);
     }
 
     public void RestoreFully()
@@ -516,11 +516,11 @@ public class Player : MonoBehaviour
     private void OnValidate()
     {
         level = ProgressionMath.ClampPlayerLevel(level);
-        hpUpgradeLevel = Mathf.Clamp(hpUpgradeLevel, 1, 10);
-        fireLevel = Mathf.Clamp(fireLevel, 1, 5);
-        iceLevel = Mathf.Clamp(iceLevel, 1, 5);
-        defenseLevel = Mathf.Clamp(defenseLevel, 1, 5);
-        disintegrationLevel = Mathf.Clamp(disintegrationLevel, 1, 5);
+        hpUpgradeLevel = Mathf.Clamp(hpUpgradeLevel, 1, PlayerProgression.MaxHpLevel);
+        fireLevel = Mathf.Clamp(fireLevel, 1, PlayerProgression.MaxElementLevel);
+        iceLevel = Mathf.Clamp(iceLevel, 1, PlayerProgression.MaxElementLevel);
+        defenseLevel = Mathf.Clamp(defenseLevel, 1, PlayerProgression.MaxElementLevel);
+        disintegrationLevel = Mathf.Clamp(disintegrationLevel, 1, PlayerProgression.MaxElementLevel);
         baseAttack = Mathf.Max(0, baseAttack);
         attackGrowthBase = Mathf.Max(0f, attackGrowthBase);
         manaRegenerationPerSecond = Mathf.Max(0f, manaRegenerationPerSecond);

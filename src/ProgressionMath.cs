@@ -47,7 +47,7 @@ public static class ProgressionMath
     {
         // The HP upgrade level is clamped to 1..10 on its own, not through ClampPlayerLevel. Level
         // 1 gives 200.
-        float multiplier = Mathf.Pow(Mathf.Clamp(hpLevel, 1, 10), Mathf.Max(0f, exponent));
+        float multiplier = Mathf.Pow(Mathf.Clamp(hpLevel, 1, PlayerProgression.MaxHpLevel), Mathf.Max(0f, exponent));
         return Mathf.CeilToInt(Mathf.Pow(Mathf.Max(1, baseHp), multiplier));
     }
 

@@ -39,7 +39,7 @@ public sealed class UpgradeMenuController : MonoBehaviour
         BindUpgradeButton(UpgradeTrack.Defense, "up_defense");
         BindUpgradeButton(UpgradeTrack.Chaos, "up_chaos");
 
-        for (int index = 1; index <= 4; index += 1)
+        for (int index = 1; index <= PlayerProgression.DivineSpellCount; index += 1)
         {
             BindDivineSpellButton(index);
         }
@@ -159,7 +159,7 @@ public sealed class UpgradeMenuController : MonoBehaviour
             int maximum = PlayerProgression.GetMaximumLevel(track);
             // Upgrades are treated as costing one point, so a button stays enabled only while the
             // track is below its maximum and at least one point is free.
-            upgradeButtons[track].interactable = level < maximum && PlayerProgression.AvailablePoints >= 1;
+            upgradeButtons[track].interactable = level < maximum && PlayerProgression.AvailablePoints >= PlayerProgression.UpgradeCost;
         }
 
         for (int index = 1; index <= divineSpellButtons.Count; index += 1)
@@ -215,12 +215,12 @@ public sealed class UpgradeMenuController : MonoBehaviour
         {
             // Maximum health comes from the HP upgrade level, while maximum mana below comes from
             // the player level.
-            maximumHpText.text = ProgressionMath.MaxHpForUpgradeLevel(hpLevel, 200, 0.15f).ToString();
+            maximumHpText.text = ProgressionMath.MaxHpForUpgradeLevel(hpLevel, ProgressionMath.BaseHp, ProgressionMath.HpExponent).ToString();
         }
 
         if (maximumManaText != null)
         {
-            maximumManaText.text = ProgressionMath.MaxManaForLevel(playerLevel, 100, 0.3f).ToString();
+            maximumManaText.text = ProgressionMath.MaxManaForLevel(playerLevel, ProgressionMath.BaseMana, ProgressionMath.ManaExponent).ToString();
         }
     }
 
@@ -253,11 +253,11 @@ public sealed class UpgradeMenuController : MonoBehaviour
     {
         // Element levels outside 1..5 are clamped, so levels 0 and 1 preview the same and any
         // level above 5 previews as 5.
-        int clampedElementLevel = Mathf.Clamp(elementLevel, 1, 5);
+        int clampedElementLevel = Mathf.Clamp(elementLevel, 1, PlayerProgression.MaxElementLevel);
         // Each element level above 1 adds a 15% compound bonus, rounded up: with a base attack of
         // 10, level 3 and multiplier 2 give 10 × 1.3225 × 2 = 26.45, shown as 27. Negative
         // multipliers count as 0.
-        return Mathf.CeilToInt(ProgressionMath.AttackForLevel(playerLevel, 10, 1.25f) * Mathf.Pow(1.15f, clampedElementLevel - 1) * Mathf.Max(0f, multiplier));
+        return Mathf.CeilToInt(ProgressionMath.AttackForLevel(playerLevel, ProgressionMath.BaseAttack, ProgressionMath.AttackGrowthBase) * Mathf.Pow(1.15f, clampedElementLevel - 1) * Mathf.Max(0f, multiplier));
     }
 
     private static void SetPrefixedText(Transform parent, string prefix, int value)
