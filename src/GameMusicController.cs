@@ -194,7 +194,7 @@ public sealed class GameMusicController : MonoBehaviour
     {
         // Numbers out of range are clamped, so 0 or below uses track 1 and 11 or above uses track
         // 3.
-        int normalized = Mathf.Clamp(battleNumber, 1, 10);
+        int normalized = Mathf.Clamp(battleNumber, 1, CastleProgressionMath.BattleCount);
         if (normalized <= 3)
             return 1;
         return normalized <= 7 ? 2 : 3;

@@ -313,7 +313,7 @@ public class SpellCaster : MonoBehaviour
 
         // Twelve elements is the ceiling for one combination. A press that leaves mana at zero
         // also casts at once, because no further press could be paid for.
-        if (combination.Count >= 12 || (player != null && player.Mana == 0))
+        if (combination.Count >= SpellResolver.MaximumCombinationLength || (player != null && player.Mana == 0))
             CastCombination();
 
         return true;
@@ -461,7 +461,7 @@ public class SpellCaster : MonoBehaviour
             _ => 0
         };
 
-        float repetitionMultiplier = CombatMath.RepetitionMultiplier(elements.Count, 1.45f);
+        float repetitionMultiplier = CombatMath.RepetitionMultiplier(elements.Count, CombatMath.DefaultRepetitionFactor);
         // Each element level above 1 adds 15% on a compounding basis, and levels 0 and 1 count as
         // 1. For example, level 3 gives 1.15^2 ≈ 1.32.
         float levelMultiplier = Mathf.Pow(1.15f, Mathf.Max(1, elementLevel) - 1);
