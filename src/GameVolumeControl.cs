@@ -39,7 +39,7 @@ public sealed class GameVolumeControl : MonoBehaviour, IPointerClickHandler
         for (int i = 0; i < pointRects.Count; i++)
         {
             Vector3 worldCenter = pointRects[i].TransformPoint(
-                (Vector3)pointRects[i].rect.center);
+                pointRects[i].rect.center);
             // Only horizontal positions are compared, so the bar is assumed to be laid out left to
             // right.
             centers[i] = RectTransformUtility.WorldToScreenPoint(

@@ -409,12 +409,9 @@ public class SpellCaster : MonoBehaviour
         if (recipe.Effect == SpellRecipe.EffectType.Heal)
         {
             power = CombatMath.HealingAmount(player.MaxHp, player.FireLevel, player.DefenseLevel, elements.Count);
-            // The heal amount is captured in a local so the delayed release uses the amount
-            // computed now, even though power is returned before the release runs.
-            int healingAmount = power;
             PlayCastThen(() =>
             {
-                if (player != null) player.Heal(healingAmount);
+                if (player != null) player.Heal(power);
                 projectileLauncher?.TryPlayPlayerSpellEffect(elements);
             });
             return power;

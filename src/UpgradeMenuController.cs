@@ -89,12 +89,11 @@ public sealed class UpgradeMenuController : MonoBehaviour
         }
 
         Button button = EnsureButton(target);
-        int capturedIndex = oneBasedIndex;
         // A listener wired in the inspector (for example to UnlockDivineSpellN) is kept instead of
         // adding a second one that would unlock twice.
         if (button.onClick.GetPersistentEventCount() == 0)
         {
-            button.onClick.AddListener(() => UnlockDivineSpell(capturedIndex));
+            button.onClick.AddListener(() => UnlockDivineSpell(oneBasedIndex));
         }
 
         // Buttons and slots are added together, so list position i holds spell i + 1 only while
