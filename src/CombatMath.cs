@@ -13,7 +13,7 @@ public static class CombatMath
     /// <summary>
     /// Returns 1 (no protection) once the layer is gone, otherwise a value in [1/castleLevel, 1].
     /// Full layer at level 3: (100+1)/(100+1) = 1, giving 1/3. With 50/99 at level 2, remainingHp
-    /// is 0.5 and the result is already 1. The +1 keeps the ratio above zero.
+    /// is 0.51 and the result is about 0.98. The +1 keeps the ratio above zero.
     /// </summary>
     public static float ProtectionCoefficient(int current, int maximum, int castleLevel)
     {

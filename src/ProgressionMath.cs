@@ -39,8 +39,8 @@ public static class ProgressionMath
     /// </summary>
     public static int MaxManaForLevel(int level, int baseMana = BaseMana, float exponent = ManaExponent)
     {
-        float ownerMultiplier = Mathf.Pow(ClampPlayerLevel(level), Mathf.Max(0f, exponent));
-        return Mathf.CeilToInt(Mathf.Pow(Mathf.Max(0, baseMana), ownerMultiplier));
+        float multiplier = Mathf.Pow(ClampPlayerLevel(level), Mathf.Max(0f, exponent));
+        return Mathf.CeilToInt(Mathf.Pow(Mathf.Max(0, baseMana), multiplier));
     }
 
     public static int MaxHpForUpgradeLevel(int hpLevel, int baseHp = BaseHp, float exponent = HpExponent)

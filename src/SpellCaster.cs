@@ -351,7 +351,7 @@ public class SpellCaster : MonoBehaviour
         // The elements are copied before the list is cleared, because the coroutine closures below
         // keep using this array after the next combination has begun.
         var elements = combination.ToArray();
-        string format = FormatCombination(elements);
+        string combinationText = FormatCombination(elements);
         combination.Clear();
         // Resetting this marker means the next accepted press can never be treated as a
         // continuation of the spell just cast.
@@ -360,7 +360,7 @@ public class SpellCaster : MonoBehaviour
         if (CombatMath.ContainsForbiddenPair(elements))
         {
             onSpellBlocked?.Invoke("\u041d\u0435\u0441\u043e\u0432\u043c\u0435\u0441\u0442\u0438\u043c\u044b\u0435 \u0441\u0442\u0438\u0445\u0438\u0438");
-            if (logToConsole) Debug.LogWarning("Spell blocked: " + format + " (Несовместимые стихии)", this);
+            if (logToConsole) Debug.LogWarning("Spell blocked: " + combinationText + " (Несовместимые стихии)", this);
             return;
         }
 
@@ -381,7 +381,7 @@ public class SpellCaster : MonoBehaviour
 
         if (recipe == null)
         {
-            if (logToConsole) Debug.LogWarning("Unknown spell: " + format, this);
+            if (logToConsole) Debug.LogWarning("Unknown spell: " + combinationText, this);
             return;
         }
 

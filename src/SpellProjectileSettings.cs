@@ -5,7 +5,7 @@ using UnityEngine.Serialization;
 
 /// <summary>
 /// Game-designer data for spell travel speed and damage relative to the base values
-/// already defined by SpellCaster and CastleMasterSO.
+/// already defined by SpellCaster and CastleProgressionMath.
 /// </summary>
 [CreateAssetMenu(
     fileName = "SpellProjectileSettings",
@@ -23,7 +23,7 @@ public class SpellProjectileSettings : ScriptableObject
      FormerlySerializedAs("fireBarrier")]
     private PlayerSpellCharacteristics healing;
     [SerializeField,
-     Tooltip("Spec 1: Barrier + Ice")]
+     Tooltip("Ice Barrier: Barrier + Ice")]
     private PlayerSpellCharacteristics iceBarrier;
     [SerializeField,
      Tooltip("Chaos Fire: Chaos + Flame")]
